@@ -1,0 +1,8 @@
+using System.Windows.Forms;
+using Sgry.Azuki;
+using Sgry.Azuki.Highlighter;
+
+namespace Kotoli
+{
+	internal delegate void AzukiAction( IUserInterface iu );
+}
