@@ -1376,7 +1376,7 @@ namespace Kotoli
             if (this.browserView.Nodes.Count > 0)
             {
                 TreeNode parentNode = this.browserView.Nodes[0];
-                
+                if (rescan) { parentNode.Expand(); browserView_AfterExpand(this, new TreeViewEventArgs(parentNode, TreeViewAction.Expand)); }
 
                 for (int i = 0; i < parentNode.Nodes.Count; i++)
                 {
@@ -1400,6 +1400,7 @@ namespace Kotoli
                             i = -1;
                             if (!rescan)
                                 continue;
+                            parentNode.Expand();
                             browserView_AfterExpand(this, new TreeViewEventArgs(parentNode, TreeViewAction.Expand));
                             continue;
                         }

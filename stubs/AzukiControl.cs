@@ -36,6 +36,7 @@ namespace Sgry.Azuki.Windows
 			AcceptsReturn = true;
 			SetKeyBind(Keys.Control | Keys.Z, (ui) => { Undo(); });
 			SetKeyBind(Keys.Control | Keys.Y, (ui) => { Redo(); });
+			SetKeyBind(Keys.Control | Keys.V, (ui) => { Paste(); });
 			Document = new Document();
 		}
 
@@ -119,6 +120,12 @@ namespace Sgry.Azuki.Windows
 			Edit edit = _redoStack.Pop();
 			Apply(edit.Begin, edit.Removed.Length, edit.Inserted);
 			_undoStack.Push(edit);
+		}
+
+		/// <summary>Pastes the clipboard's plain text (RichTextBox would paste its rich text with a line end more).</summary>
+		public new void Paste()
+		{
+			SelectedText = Clipboard.GetText().Replace("\r\n", "\n");
 		}
 
 		protected override bool ProcessCmdKey(ref Message msg, Keys keyData)

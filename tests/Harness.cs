@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -25,13 +26,16 @@ namespace Kotoli.Tests
         public readonly List<string> Seen = new List<string>();   // texts of the dialogs answered
         readonly Queue<Action<Form>> _answers = new Queue<Action<Form>>();
         readonly HashSet<Form> _busy = new HashSet<Form>();
+        string _unexpected;
 
         internal static void Run(Action<Harness> body, string ini = "", string culture = "en-US")
         {
             Harness h = new Harness();
             h.Root = Path.Combine(Path.GetTempPath(), "kotoli-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(h.Root);
-            File.WriteAllText(IniPath, "[Kotoli]\nMemoFolderPath=" + h.Root + "\n" + ini);
+            // a null ini keeps the last one written, but for its memo folder
+            string text = (ini == null) ? File.ReadAllText(IniPath) : "[Kotoli]\nMemoFolderPath=\n" + ini;
+            File.WriteAllText(IniPath, Regex.Replace(text, "MemoFolderPath=.*", "MemoFolderPath=" + h.Root));
             Exception error = null;
             Thread thread = new Thread(() =>
             {
@@ -53,9 +57,10 @@ namespace Kotoli.Tests
             });
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
-            if (!thread.Join(60000)) { error = new TimeoutException("the test hangs"); }
+            if (!thread.Join(20000)) { error = new TimeoutException("the test hangs"); }
             Directory.Delete(h.Root, true);
             if (error != null) { ExceptionDispatchInfo.Capture(error).Throw(); }
+            Assert.True(h._unexpected == null, "unexpected dialog: " + h._unexpected);
         }
 
         // Queues the answer to the next dialog that opens.
@@ -69,11 +74,13 @@ namespace Kotoli.Tests
         void AnswerOpenDialog()
         {
             Form dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f != Form && f.Visible);
-            if (dialog == null || dialog.DialogResult != DialogResult.None || _busy.Contains(dialog) || _answers.Count == 0) { return; }
-            Action<Form> answer = _answers.Dequeue();
+            if (dialog == null || dialog.DialogResult != DialogResult.None || _busy.Contains(dialog)) { return; }
+            string text = string.Join("|", dialog.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic)
+                .Where(f => f.FieldType == typeof(string)).Select(f => f.GetValue(dialog)).Concat(new[] { dialog.Text }));
+            Seen.Add(text);
+            if (_answers.Count == 0) { _unexpected = _unexpected ?? text; }
+            Action<Form> answer = (_answers.Count == 0) ? (f => f.DialogResult = DialogResult.Cancel) : _answers.Dequeue();
             _busy.Add(dialog);
-            Seen.Add(string.Join("|", dialog.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic)
-                .Where(f => f.FieldType == typeof(string)).Select(f => f.GetValue(dialog)).Concat(new[] { dialog.Text })));
             dialog.BeginInvoke((Action)(() => { try { answer(dialog); } finally { _busy.Remove(dialog); } }));
         }
 
@@ -112,16 +119,33 @@ namespace Kotoli.Tests
             return path;
         }
 
+        // Expands the folders down to the node and selects it, as the user clicks them.
         public TreeNode Node(string relative)
         {
-            Form.BrowserView.Nodes[0].Expand();
-            Form.SelectedNodePath = Path.Combine(Root, relative);
-            return Form.BrowserView.SelectedNode;
+            TreeNode node = Form.BrowserView.Nodes[0];
+            foreach (string name in relative.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                node.Expand();
+                node = node.Nodes.Cast<TreeNode>().First(n => n.Text == Path.GetFileNameWithoutExtension(name));
+            }
+            Form.BrowserView.SelectedNode = node;
+            return node;
         }
 
         public void Type(string text)
         {
             Form.Azuki.SelectedText = text;
+        }
+
+        // Presses keys in a control as its window does: the command keys first, then KeyDown.
+        public static void Press(Control control, Keys keys)
+        {
+            if (!(bool)Call(control, "ProcessCmdKey", new Message(), keys)) { Call(control, "OnKeyDown", new KeyEventArgs(keys)); }
+        }
+
+        public static T Find<T>(Control parent, string name) where T : Control
+        {
+            return (T)parent.Controls.Find(name, true)[0];
         }
     }
 }

@@ -1,27 +1,140 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
+using Sgry.Azuki;
 using Xunit;
 
 namespace Kotoli.Tests
 {
+    // One test for each job of the memo program, started as its user starts it.
     public class JobTests
     {
+        static string Today { get { return DateTime.Now.ToString("yyyy/MM/dd"); } }
+
         [Fact]
-        public void Start_OpensTreeAndEditorWithSettings()
+        public void Start_ReadsSettings()
         {
             Harness.Run(h =>
             {
                 Assert.Equal("Memo", h.Form.BrowserView.Nodes[0].Text);
                 Assert.Equal(h.Root, h.Form.MemoRootPath);
-                Assert.True(h.Form.miWordWrap.Checked == false);
+                Assert.Equal(14, h.Form.Azuki.Font.Size);
+                Assert.Equal(300, h.Form.Width);
+                Assert.False(h.Form.miWordWrap.Checked);
+                Assert.Equal(ViewType.Generic, h.Form.Azuki.ViewType);
                 Assert.Equal(DockStyle.Top, h.Form.BrowserView.Dock);
-            }, "WordWrap=False\nIsVertical=True\n");
+                Assert.Equal(120, h.Form.BrowserView.Height);
+            }, "FontName=Serif\nFontSize=14\nWindowWidth=300\nWordWrap=False\nAutoLayout=False\nIsVertical=True\nSplitterPos=120\n");
         }
 
         [Fact]
-        public void Delete_AsksAndDeletes()
+        public void Start_DefaultsMemoFolderToKotoliRoot()
+        {
+            File.WriteAllText(Harness.IniPath, "");
+            Directory.CreateDirectory(Path.Combine(Harness.ExeDir, "KotoliRoot"));
+            Harness.Run(h => Assert.Equal(Path.Combine(Harness.ExeDir, "KotoliRoot"), h.Form.MemoRootPath), null);
+        }
+
+        [Fact]
+        public void BrowseAndOpen_ListsFoldersThenMemosSortedAndOpensMemo()
+        {
+            Harness.Run(h =>
+            {
+                h.Memo("b.txt", "memo b");
+                h.Memo("a.txt", "memo a");
+                h.Memo("z/x.txt", "x");
+                h.Memo("y/w.txt", "w");
+                h.Memo("c.dat", "c");
+                h.Form.BrowserView.Nodes[0].Expand();
+                Assert.Equal(new[] { "y", "z", "a", "b" }, h.Form.BrowserView.Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text));
+                h.Node("b.txt");
+                Assert.Equal("memo b", h.Form.Azuki.Text);
+                Assert.False(h.Form.Azuki.Document.IsDirty);
+            });
+        }
+
+        [Fact]
+        public void NewMemo_AsksToSaveThenFillsTemplate()
+        {
+            string template = Path.Combine(Harness.ExeDir, "Template.txt");
+            File.WriteAllText(template, "#date\nbody\n");
+            try
+            {
+                Harness.Run(h =>
+                {
+                    string memo = h.Memo("a.txt", "a");
+                    h.Node("a.txt");
+                    h.Type("changed ");
+                    h.Then(DialogResult.No);
+                    h.MainItem("Menu", "File", "New").PerformClick();
+                    Assert.Contains(KotoliForm.SaveDialogMessage, h.Seen[0]);
+                    Assert.Equal("a", File.ReadAllText(memo));
+                    Assert.Equal(Today + "\nbody\n", h.Form.Azuki.Text);
+                    Assert.Equal(h.Form.Azuki.Text.Length, h.Form.Azuki.Document.CaretIndex);
+                });
+            }
+            finally { File.Delete(template); }
+        }
+
+        [Fact]
+        public void SaveMemo_NamesFileAfterTitleAndSelectsNode()
+        {
+            Harness.Run(h =>
+            {
+                h.Memo("a.txt", "a");
+                h.Node("");
+                h.MainItem("Menu", "File", "New").PerformClick();
+                h.Type("b: memo?\nbody");
+                h.MainItem("Menu", "File", "Save...").PerformClick();
+                string path = Path.Combine(h.Root, "b memo.txt");
+                Assert.Equal("b: memo?\nbody", File.ReadAllText(path));
+                Assert.Equal(path, h.Form.SelectedNodePath);
+                Assert.Equal(new[] { "a", "b memo" }, h.Form.BrowserView.Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text));
+                Assert.False(h.Form.Azuki.Document.IsDirty);
+            });
+        }
+
+        [Fact]
+        public void NewFolder_CreatesAndSelectsIt()
+        {
+            Harness.Run(h =>
+            {
+                h.Memo("d/a.txt", "a");
+                h.Node("d/a.txt");
+                h.ThenName("sub");
+                h.MainItem("Menu", "File", "New Folder...").PerformClick();
+                string path = Path.Combine(h.Root, "d", "sub");
+                Assert.True(Directory.Exists(path));
+                Assert.Equal(path, h.Form.SelectedNodePath);
+                h.Node("");
+                h.ThenName("top");
+                h.TreeItem("Create Folder...").PerformClick();
+                Assert.Equal(Path.Combine(h.Root, "top"), h.Form.SelectedNodePath);
+            });
+        }
+
+        [Fact]
+        public void RenameFolder_RenamesFolderAndNode()
+        {
+            Harness.Run(h =>
+            {
+                h.Memo("old/a.txt", "a");
+                TreeNode node = h.Node("old");
+                string shown = null;
+                h.Then(f => { shown = f.Controls.OfType<TextBox>().First().Text; }).ThenName("new");
+                h.TreeItem("Rename Node").PerformClick();
+                Assert.Equal("old", shown);
+                Assert.True(File.Exists(Path.Combine(h.Root, "new", "a.txt")));
+                Assert.False(Directory.Exists(Path.Combine(h.Root, "old")));
+                Assert.Equal("new", node.Text);
+            });
+        }
+
+        [Fact]
+        public void Delete_AsksAndDeletesMemo()
         {
             Harness.Run(h =>
             {
@@ -29,8 +142,234 @@ namespace Kotoli.Tests
                 h.Node("a.txt");
                 h.Then(DialogResult.Yes);
                 h.TreeItem("Delete Node").PerformClick();
-                Assert.False(File.Exists(memo));
                 Assert.Contains("Are you sure you want to delete 'a'?", h.Seen[0]);
+                Assert.False(File.Exists(memo));
+                Assert.Equal(h.Root, h.Form.SelectedNodePath);
+            });
+        }
+
+        [Fact]
+        public void CutAndPaste_MovesMemoIntoFolder()
+        {
+            Harness.Run(h =>
+            {
+                string memo = h.Memo("a.txt", "a");
+                h.Memo("d/b.txt", "b");
+                TreeNode node = h.Node("a.txt");
+                h.TreeItem("Cut").PerformClick();
+                Assert.Equal(Color.Gray, node.ForeColor);
+                h.Node("d/b.txt");
+                h.TreeItem("Paste").PerformClick();
+                Assert.False(File.Exists(memo));
+                Assert.Equal("a", File.ReadAllText(Path.Combine(h.Root, "d", "a.txt")));
+                Assert.Equal(Path.Combine(h.Root, "d", "a.txt"), h.Form.SelectedNodePath);
+            });
+        }
+
+        [Fact]
+        public void EditText_MenusEditAndEnterKeepsIndent()
+        {
+            Harness.Run(h =>
+            {
+                h.Node("");
+                h.MainItem("Menu", "File", "New").PerformClick();
+                h.Type("  abc");
+                Harness.Press(h.Form.Azuki, Keys.Return);
+                Assert.Equal("  abc\n  ", h.Form.Azuki.Text);
+                h.MainItem("Menu", "Edit", "Select All").PerformClick();
+                h.MainItem("Menu", "Edit", "Cut").PerformClick();
+                Assert.Equal("", h.Form.Azuki.Text);
+                h.MainItem("Menu", "Edit", "Undo").PerformClick();
+                Assert.Equal("  abc\n  ", h.Form.Azuki.Text);
+                h.MainItem("Menu", "Edit", "Redo").PerformClick();
+                Assert.Equal("", h.Form.Azuki.Text);
+                h.MainItem("Menu", "Edit", "Paste").PerformClick();
+                Assert.Equal("  abc\n  ", h.Form.Azuki.Text);
+            });
+        }
+
+        [Fact]
+        public void Find_SelectsNextAndPreviousMatch()
+        {
+            Harness.Run(h =>
+            {
+                h.Memo("a.txt", "foo bar foo bar");
+                h.Node("a.txt");
+                h.Form.Azuki.Select(0, 3);
+                h.MainItem("Menu", "Edit", "Find").PerformClick();
+                Control findBox = Harness.Find<Control>(h.Form, "FindBox");
+                Assert.True(findBox.Visible);
+                Assert.Equal("foo", findBox.Text);
+                Harness.Find<Button>(h.Form, "Next").PerformClick();
+                Assert.Equal(8, h.Form.Azuki.SelectionStart);
+                Assert.Equal(3, h.Form.Azuki.SelectionLength);
+                Harness.Find<Button>(h.Form, "Prev").PerformClick();
+                Assert.Equal(0, h.Form.Azuki.SelectionStart);
+            });
+        }
+
+        [Fact]
+        public void InsertDate_ReplacesSelection()
+        {
+            Harness.Run(h =>
+            {
+                h.Memo("a.txt", "on XX.");
+                h.Node("a.txt");
+                h.Form.Azuki.Select(3, 2);
+                h.MainItem("Menu", "Edit", "Insert Date").PerformClick();
+                Assert.Equal("on " + DateTime.Now.ToString("dd.MM") + ".", h.Form.Azuki.Text);
+            }, "DateFormat=dd.MM\n");
+        }
+
+        [Fact]
+        public void Options_OkReRootsTreeAndSavesIni_CancelChangesNothing()
+        {
+            Harness.Run(h =>
+            {
+                string other = Path.Combine(h.Root, "other");
+                Directory.CreateDirectory(other);
+                h.Then(f => { f.Controls.OfType<TextBox>().First().Text = "/nowhere"; f.DialogResult = DialogResult.Cancel; });
+                h.MainItem("Menu", "Tool", "Option...").PerformClick();
+                Assert.Equal(h.Root, h.Form.MemoRootPath);
+                h.Then(f => { f.Controls.OfType<TextBox>().First().Text = other; f.DialogResult = DialogResult.OK; });
+                h.MainItem("Menu", "Tool", "Option...").PerformClick();
+                Assert.Equal(other, h.Form.MemoRootPath);
+                Assert.Contains("MemoFolderPath=" + other, File.ReadAllText(Harness.IniPath));
+            });
+        }
+
+        [Fact]
+        public void View_MenuTogglesLayoutWrapAndScreen()
+        {
+            Harness.Run(h =>
+            {
+                h.Form.Size = new Size(400, 300);
+                Assert.Equal(DockStyle.Left, h.Form.BrowserView.Dock);
+                h.Form.Size = new Size(300, 400);
+                Assert.Equal(DockStyle.Top, h.Form.BrowserView.Dock);
+                h.MainItem("Menu", "View", "WordWrap").PerformClick();
+                Assert.Equal(ViewType.Generic, h.Form.Azuki.ViewType);
+                h.MainItem("Menu", "View", "Toggle Screen Mode").PerformClick();
+                Assert.False(h.Form.BrowserView.Visible);
+                h.MainItem("Menu", "View", "Toggle Layout").PerformClick();
+                Assert.Equal(DockStyle.Left, h.Form.BrowserView.Dock);
+                Assert.False(h.Form.miViewAutoLayout.Checked);
+                h.MainItem("Menu", "View", "AutoLayout").PerformClick();
+                Assert.True(h.Form.miViewAutoLayout.Checked);
+            });
+        }
+
+        [Fact]
+        public void Highlight_ShowsTitleGreen()
+        {
+            Harness.Run(h =>
+            {
+                h.Type("Title\nbody");
+                h.Form.Azuki.Select(1, 1);
+                Assert.Equal(Color.Green.ToArgb(), h.Form.Azuki.SelectionColor.ToArgb());
+                h.Form.Azuki.Select(7, 1);
+                Assert.NotEqual(Color.Green.ToArgb(), h.Form.Azuki.SelectionColor.ToArgb());
+            });
+        }
+
+        [Fact]
+        public void FocusingTree_AsksToSaveModifiedMemo()
+        {
+            Harness.Run(h =>
+            {
+                string memo = h.Memo("a.txt", "a");
+                h.Node("a.txt");
+                h.Form.Azuki.Focus();
+                h.Type("b");
+                h.Then(DialogResult.Yes);
+                h.Form.BrowserView.Focus();
+                h.WaitFor(() => !h.Form.Azuki.Document.IsDirty);
+                Assert.Equal("ba", File.ReadAllText(Path.Combine(h.Root, "ba.txt")));
+                Assert.False(File.Exists(memo));
+            });
+        }
+
+        [Fact]
+        public void SettingsKept_WrittenOnCloseAndReadAtNextStart()
+        {
+            Harness.Run(h =>
+            {
+                h.MainItem("Menu", "View", "WordWrap").PerformClick();
+                h.MainItem("Menu", "View", "Toggle Layout").PerformClick();
+                h.Form.Close();
+            }, "WordWrap=True\nAutoLayout=True\nIsVertical=False\nTabWidth=8\n");
+            string ini = File.ReadAllText(Harness.IniPath);
+            Assert.Contains("WordWrap=False", ini);
+            Assert.Contains("AutoLayout=False", ini);
+            Assert.Contains("IsVertical=True", ini);
+            Assert.Contains("TabWidth=8", ini);
+            Harness.Run(h =>
+            {
+                Assert.False(h.Form.miWordWrap.Checked);
+                Assert.Equal(DockStyle.Top, h.Form.BrowserView.Dock);
+            }, null);
+        }
+
+        [Fact]
+        public void Localize_JapaneseTextsFromResourceFile()
+        {
+            FieldInfo[] fields = typeof(KotoliForm).GetFields(BindingFlags.Public | BindingFlags.Static);
+            object[] english = fields.Select(f => f.GetValue(null)).ToArray();
+            try
+            {
+                Harness.Run(h =>
+                {
+                    Assert.Equal("メニュー(&M)", h.Form.Menu.MenuItems[1].Text);
+                    Assert.Equal("メモ置き場は削除できません。", KotoliForm.MemoFolderCannotDeleteMessage);
+                }, "", "ja-JP");
+            }
+            finally
+            {
+                for (int i = 0; i < fields.Length; i++) { fields[i].SetValue(null, english[i]); }
+            }
+        }
+
+        [Fact]
+        public void About_ShowsVersions()
+        {
+            Harness.Run(h =>
+            {
+                h.Then(DialogResult.OK);
+                h.MainItem("Menu", "Help", "About...").PerformClick();
+                Assert.Contains("Kotoli Version 1.0.0 (0)\n_with Azuki Version 1.0.0", h.Seen[0]);
+            });
+        }
+
+        [Fact]
+        public void Exit_AsksToSaveAndCancelKeepsWindow()
+        {
+            Harness.Run(h =>
+            {
+                string memo = h.Memo("a.txt", "a");
+                h.Node("a.txt");
+                h.Type("b");
+                h.Then(DialogResult.Cancel);
+                h.MainItem("Menu", "File", "Exit").PerformClick();
+                Assert.True(h.Form.Visible);
+                h.Then(DialogResult.No);
+                h.MainItem("Menu", "File", "Exit").PerformClick();
+                Assert.False(h.Form.Visible);
+                Assert.Equal("a", File.ReadAllText(memo));
+            });
+        }
+
+        [Fact]
+        public void MemoFolderMissing_WarnsAndDoesNothing()
+        {
+            Harness.Run(h =>
+            {
+                h.Node("");
+                Directory.Delete(h.Root);
+                h.Then(DialogResult.OK);
+                h.MainItem("Menu", "File", "New").PerformClick();
+                Assert.Contains(KotoliForm.MemoRootNotFoundMessage, h.Seen[0]);
+                Assert.Equal("", h.Form.Azuki.Text);
+                Directory.CreateDirectory(h.Root);
             });
         }
     }
