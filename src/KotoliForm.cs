@@ -1386,7 +1386,7 @@ namespace Kotoli
                     {
                         string nodePath = (string)node.Tag;
 
-                        if (filePath.StartsWith(nodePath))
+                        if (filePath == nodePath || filePath.StartsWith(nodePath + Path.DirectorySeparatorChar))
                         {
                             //nodePath == filePath then select it
                             if (filePath.Length == nodePath.Length)

@@ -86,7 +86,13 @@ namespace Sgry.Azuki.Windows
 		public bool ShowsHRuler { get; set; }
 		public bool HighlightsCurrentLine { get; set; }
 		public int TabWidth { get; set; }
-		public bool AcceptsReturn { get; set; }
+
+		/// <summary>A control that takes no Return is one line, without scroll bars.</summary>
+		public bool AcceptsReturn
+		{
+			get { return ScrollBars != RichTextBoxScrollBars.None; }
+			set { ScrollBars = value ? RichTextBoxScrollBars.Both : RichTextBoxScrollBars.None; }
+		}
 
 		public Version Version
 		{

@@ -110,9 +110,9 @@ namespace Kotoli.Tests
                 Assert.True(Directory.Exists(path));
                 Assert.Equal(path, h.Form.SelectedNodePath);
                 h.Node("");
-                h.ThenName("top");
+                h.ThenName("d2");
                 h.TreeItem("Create Folder...").PerformClick();
-                Assert.Equal(Path.Combine(h.Root, "top"), h.Form.SelectedNodePath);
+                Assert.Equal(Path.Combine(h.Root, "d2"), h.Form.SelectedNodePath);
             });
         }
 

@@ -537,7 +537,7 @@ namespace Kotoli
 			try
 			{
 				DateTime.Now.ToString(_config.dateFormat);
-				if (_config.dateFormat == null) { throw new ApplicationException(); }
+				if (String.IsNullOrWhiteSpace(_config.dateFormat)) { throw new ApplicationException(); }
 			}
 			catch
 			{
@@ -571,8 +571,8 @@ namespace Kotoli
 				_kotoliForm._ini.Set<int>("Kotoli", "TabWidth", _config.TabWidth);
 				_kotoliForm._ini.Set<bool>("Kotoli", "AutoLayout", _config.AutoLayout);
 				_kotoliForm._ini.Set<bool>("Kotoli", "WordWrap", _config.WordWrap);
-				_kotoliForm._ini.Set<bool>("Kotoli", "ShowHRuler", _config.ShowHRuler);
-				_kotoliForm._ini.Set<bool>("Kotoli", "ShowLineNumber", _config.ShowLineNumber);
+				_kotoliForm._ini.Set<bool>("Kotoli", "ShowHRuler", _kotoliForm.Azuki.ShowsHRuler);
+				_kotoliForm._ini.Set<bool>("Kotoli", "ShowLineNumber", _kotoliForm.Azuki.ShowsLineNumber);
 				_kotoliForm._ini.Set<FormWindowState>("Kotoli", "WindowState", FormWindowState.Normal);
 				_kotoliForm._ini.Set<int>("Kotoli", "WindowLeft", _kotoliForm.Left);
 				_kotoliForm._ini.Set<int>("Kotoli", "WindowTop", _kotoliForm.Top);
@@ -659,7 +659,7 @@ namespace Kotoli
 
 			while(true)
 			{
-				if (filePath.StartsWith(node.Tag as string))
+				if (filePath == (string)node.Tag || filePath.StartsWith(node.Tag as string + Path.DirectorySeparatorChar))
 				{
 					if (filePath.Length == (node.Tag as string).Length)
 					{
