@@ -1376,6 +1376,7 @@ namespace Kotoli
             if (this.browserView.Nodes.Count > 0)
             {
                 TreeNode parentNode = this.browserView.Nodes[0];
+                
                 if (rescan) { parentNode.Expand(); browserView_AfterExpand(this, new TreeViewEventArgs(parentNode, TreeViewAction.Expand)); }
 
                 for (int i = 0; i < parentNode.Nodes.Count; i++)

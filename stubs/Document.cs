@@ -133,7 +133,7 @@ namespace Sgry.Azuki
 			return _text.Substring(begin, end - begin);
 		}
 
-		public int GetLineIndexFromCharIndex(int charIndex)
+		internal int GetLineIndexFromCharIndex(int charIndex)
 		{
 			List<int> heads = GetLineHeads();
 			int line = heads.Count - 1;
