@@ -171,6 +171,14 @@ namespace Sgry.Azuki.Windows
 			base.OnTextChanged(e);
 		}
 
+		/// <summary>A new font draws every character in the fore colour: draw the classes again.</summary>
+		protected override void OnFontChanged(EventArgs e)
+		{
+			base.OnFontChanged(e);
+			_paintedRuns = null;
+			Highlight();
+		}
+
 		void Apply(int begin, int length, string text)
 		{
 			_syncing = true;
@@ -216,6 +224,7 @@ namespace Sgry.Azuki.Windows
 			for (int i = 0; i + 1 < heads.Count; i++)
 			{
 				Color[] colors = _colorScheme.GetColor(_document.GetCharClass(heads[i]));
+				SelectionLength = 0;	// else Mono may take the run's end for its start where their columns meet
 				Select(heads[i], heads[i + 1] - heads[i]);
 				SelectionColor = colors[0];
 				SelectionBackColor = colors[1];
