@@ -171,6 +171,12 @@ namespace Kotoli.Tests
         {
             Harness.Run(h =>
             {
+                string memo = h.Memo("NoEol.txt", "NoEol\nbody");
+                h.Node("NoEol.txt");
+                h.Form.Azuki.Select(10, 0);
+                Harness.Call(h.Form.Azuki, "WndProc", Message.Create(h.Form.Azuki.Handle, 0x0102 /*WM_CHAR*/, (IntPtr)'Q', IntPtr.Zero));
+                Harness.Press(h.Form.Azuki, Keys.Control | Keys.S);
+                Assert.Equal("NoEol\nbodyQ", File.ReadAllText(memo));
                 h.Node("");
                 h.MainItem("Menu", "File", "New").PerformClick();
                 h.Type("  abc");
@@ -269,6 +275,9 @@ namespace Kotoli.Tests
                 Assert.Equal(Color.Green.ToArgb(), h.Form.Azuki.SelectionColor.ToArgb());
                 h.Form.Azuki.Select(7, 1);
                 Assert.NotEqual(Color.Green.ToArgb(), h.Form.Azuki.SelectionColor.ToArgb());
+                h.Form.Azuki.Font = new Font(FontFamily.GenericSerif, 20);
+                h.Form.Azuki.Select(1, 1);
+                Assert.Equal(Color.Green.ToArgb(), h.Form.Azuki.SelectionColor.ToArgb());
             });
         }
 
