@@ -1377,7 +1377,7 @@ namespace Kotoli
             {
                 TreeNode parentNode = this.browserView.Nodes[0];
                 
-                if (rescan) { parentNode.Expand(); browserView_AfterExpand(this, new TreeViewEventArgs(parentNode, TreeViewAction.Expand)); }
+                if (rescan) { this.browserView.SelectedNode = parentNode; parentNode.Expand(); browserView_AfterExpand(this, new TreeViewEventArgs(parentNode, TreeViewAction.Expand)); }
 
                 for (int i = 0; i < parentNode.Nodes.Count; i++)
                 {

@@ -103,16 +103,22 @@ namespace Kotoli.Tests
             Harness.Run(h =>
             {
                 h.Memo("d/a.txt", "a");
+                h.Memo("b.txt", "b");
                 h.Node("d/a.txt");
+                h.Type("x");
+                h.Node("d");
                 h.ThenName("sub");
                 h.MainItem("Menu", "File", "New Folder...").PerformClick();
                 string path = Path.Combine(h.Root, "d", "sub");
                 Assert.True(Directory.Exists(path));
                 Assert.Equal(path, h.Form.SelectedNodePath);
-                h.Node("");
+                Assert.Equal("xa", h.Form.Azuki.Text);
+                Assert.True(h.Form.Azuki.Document.IsDirty);
+                h.Node("b.txt");
                 h.ThenName("d2");
                 h.TreeItem("Create Folder...").PerformClick();
                 Assert.Equal(Path.Combine(h.Root, "d2"), h.Form.SelectedNodePath);
+                Assert.Equal("b", h.Form.Azuki.Text);
             });
         }
 
