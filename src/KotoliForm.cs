@@ -230,6 +230,7 @@ namespace Kotoli
             // miSave
             // 
             this.miSave.Text = "&Save";
+            this.miSave.Enabled = false;
             // 
             // miMenu
             // 
@@ -951,7 +952,7 @@ namespace Kotoli
             _logic.RenameFolder();
         }
 
-        private void Document_DirtyStateChanged(object sender, EventArgs e)
+        internal void Document_DirtyStateChanged(object sender, EventArgs e)
         {
             this.miSave.Enabled = this.azukiControl.Document.IsDirty;
         }

@@ -94,6 +94,14 @@ namespace Kotoli.Tests
                 Assert.Equal(path, h.Form.SelectedNodePath);
                 Assert.Equal(new[] { "a", "b memo" }, h.Form.BrowserView.Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text));
                 Assert.False(h.Form.Azuki.Document.IsDirty);
+                MenuItem save = h.Form.Menu.MenuItems[0];
+                h.Node("a.txt");
+                Assert.False(save.Enabled);
+                h.Type("My ");
+                Assert.True(save.Enabled);
+                save.PerformClick();
+                Assert.Equal("My a", File.ReadAllText(Path.Combine(h.Root, "My a.txt")));
+                Assert.False(save.Enabled);
             });
         }
 

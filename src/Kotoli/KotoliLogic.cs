@@ -261,6 +261,8 @@ namespace Kotoli
 					doc = new KotoliDocument(reader.ReadToEnd(), _encoding);
 				}
 				_kotoliForm.Azuki.Document = doc; // it also invokes TreeView.SelectedNodeChanged event
+				_kotoliForm.Azuki.Document.DirtyStateChanged += _kotoliForm.Document_DirtyStateChanged;
+				_kotoliForm.Document_DirtyStateChanged(null, EventArgs.Empty);
 				_memoPath = memoPath;
 			}
 			catch (ArgumentException)
@@ -366,6 +368,8 @@ namespace Kotoli
 		private void ClearMemoInfo()
 		{
 			_kotoliForm.Azuki.Document = new KotoliDocument();
+			_kotoliForm.Azuki.Document.DirtyStateChanged += _kotoliForm.Document_DirtyStateChanged;
+			_kotoliForm.Document_DirtyStateChanged(null, EventArgs.Empty);
 			_memoPath = null;
 			_withBom = false;
 			_encoding = _config.defaultEncoding;
@@ -375,6 +379,8 @@ namespace Kotoli
 		{
 			KotoliDocument doc = new KotoliDocument(defaultText, _config.defaultEncoding);
 			_kotoliForm.Azuki.Document = doc; // it also invokes TreeView.SelectedNodeChanged event
+			_kotoliForm.Azuki.Document.DirtyStateChanged += _kotoliForm.Document_DirtyStateChanged;
+			_kotoliForm.Document_DirtyStateChanged(null, EventArgs.Empty);
 			_kotoliForm.Azuki.Document.SetCaretIndex(_kotoliForm.Azuki.Document.LineCount - 1, 0);
 			_memoPath = null;
 			_withBom = false;
