@@ -260,9 +260,7 @@ namespace Kotoli
 				{
 					doc = new KotoliDocument(reader.ReadToEnd(), _encoding);
 				}
-				_kotoliForm.Azuki.Document = doc; // it also invokes TreeView.SelectedNodeChanged event
-				_kotoliForm.Azuki.Document.DirtyStateChanged += _kotoliForm.Document_DirtyStateChanged;
-				_kotoliForm.Document_DirtyStateChanged(null, EventArgs.Empty);
+				ShowDocument(doc); // it also invokes TreeView.SelectedNodeChanged event
 				_memoPath = memoPath;
 			}
 			catch (ArgumentException)
@@ -367,9 +365,7 @@ namespace Kotoli
 
 		private void ClearMemoInfo()
 		{
-			_kotoliForm.Azuki.Document = new KotoliDocument();
-			_kotoliForm.Azuki.Document.DirtyStateChanged += _kotoliForm.Document_DirtyStateChanged;
-			_kotoliForm.Document_DirtyStateChanged(null, EventArgs.Empty);
+			ShowDocument(new KotoliDocument());
 			_memoPath = null;
 			_withBom = false;
 			_encoding = _config.defaultEncoding;
@@ -378,14 +374,19 @@ namespace Kotoli
 		private void ClearMemoInfo(string defaultText)
 		{
 			KotoliDocument doc = new KotoliDocument(defaultText, _config.defaultEncoding);
-			_kotoliForm.Azuki.Document = doc; // it also invokes TreeView.SelectedNodeChanged event
-			_kotoliForm.Azuki.Document.DirtyStateChanged += _kotoliForm.Document_DirtyStateChanged;
-			_kotoliForm.Document_DirtyStateChanged(null, EventArgs.Empty);
+			ShowDocument(doc); // it also invokes TreeView.SelectedNodeChanged event
 			_kotoliForm.Azuki.Document.SetCaretIndex(_kotoliForm.Azuki.Document.LineCount - 1, 0);
 			_memoPath = null;
 			_withBom = false;
 			_encoding = _config.defaultEncoding;
 		} // ClearMemoInfo()
+
+		private void ShowDocument(KotoliDocument doc)
+		{
+			_kotoliForm.Azuki.Document = doc;
+			doc.DirtyStateChanged += _kotoliForm.Document_DirtyStateChanged;
+			_kotoliForm.Document_DirtyStateChanged(doc, EventArgs.Empty);	// the Save item follows the memo shown
+		} // ShowDocument()
 
 		private bool MemoRootExists()
 		{
