@@ -843,6 +843,12 @@ namespace Kotoli
                         }
                         else
                         {
+                            // a folder can not be copied into itself or its sub-folders
+                            if ((newNode.Tag.ToString() + Path.DirectorySeparatorChar).StartsWith(source + Path.DirectorySeparatorChar))
+                            {
+                                AlertWarning(InvalidSelectionMessage);
+                                return;
+                            }
                             if (!Directory.Exists(newDirPath))
                             {
                                 Directory.CreateDirectory(newDirPath);

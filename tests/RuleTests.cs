@@ -164,6 +164,12 @@ namespace Kotoli.Tests
                 Assert.Equal("a", File.ReadAllText(Path.Combine(h.Root, "t", "d", "e", "a.txt")));
                 Assert.True(File.Exists(Path.Combine(h.Root, "d", "e", "a.txt")));
                 Assert.Equal(Path.Combine(h.Root, "t", "d"), h.Form.SelectedNodePath);
+                h.Node("d");                           // a folder is not copied into itself
+                Harness.Press(h.Form.BrowserView, Keys.Control | Keys.C);
+                h.Then(DialogResult.OK);
+                Harness.Press(h.Form.BrowserView, Keys.Control | Keys.V);
+                Assert.Contains("Invalid Selection", h.Seen.Last());
+                Assert.Equal(new[] { "e" }, Directory.GetDirectories(Path.Combine(h.Root, "d")).Select(Path.GetFileName));
             });
         }
 
