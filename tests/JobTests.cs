@@ -136,6 +136,7 @@ namespace Kotoli.Tests
             Harness.Run(h =>
             {
                 h.Memo("old/a.txt", "a");
+                h.Memo("taken/b.txt", "b");
                 TreeNode node = h.Node("old");
                 string shown = null;
                 h.Then(f => { shown = f.Controls.OfType<TextBox>().First().Text; }).ThenName("new");
@@ -143,6 +144,12 @@ namespace Kotoli.Tests
                 Assert.Equal("old", shown);
                 Assert.True(File.Exists(Path.Combine(h.Root, "new", "a.txt")));
                 Assert.False(Directory.Exists(Path.Combine(h.Root, "old")));
+                Assert.Equal("new", node.Text);
+                h.Node("new");                         // a name already taken is refused, nothing moves
+                h.ThenName("taken").Then(DialogResult.OK);
+                h.TreeItem("Rename Node").PerformClick();
+                Assert.Contains("already exists", h.Seen.Last());
+                Assert.True(File.Exists(Path.Combine(h.Root, "new", "a.txt")));
                 Assert.Equal("new", node.Text);
             });
         }

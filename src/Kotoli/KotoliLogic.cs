@@ -149,7 +149,15 @@ namespace Kotoli
 			bool isExactMatch;
 			TreeNode selectedNode = FindNodeByFilePath(folderPath, out isExactMatch);
 			string newFolderPath = Path.Combine(Path.GetDirectoryName(folderPath), newFolderName);
-			Directory.Move(folderPath, newFolderPath);
+			try
+			{
+				Directory.Move(folderPath, newFolderPath);
+			}
+			catch (IOException exception)
+			{
+				_kotoliForm.AlertError(exception.Message);
+				return;
+			}
 			selectedNode.Text = newFolderName;
 			selectedNode.Tag = newFolderPath;
 
