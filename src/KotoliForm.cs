@@ -869,6 +869,8 @@ namespace Kotoli
                         else
                         {
                             Directory.Move(source, newDirPath);
+                            if (_logic.MemoPath != null && _logic.MemoPath.StartsWith(source + Path.DirectorySeparatorChar))
+                                _logic.MemoPath = newDirPath + _logic.MemoPath.Substring(source.Length);
                         }
                     }
                     SelectedNodePath = _selectedNode.Parent.Tag.ToString().ToString();

@@ -137,6 +137,7 @@ namespace Kotoli.Tests
             {
                 h.Memo("old/a.txt", "a");
                 h.Memo("taken/b.txt", "b");
+                h.Node("old/a.txt");
                 TreeNode node = h.Node("old");
                 string shown = null;
                 h.Then(f => { shown = f.Controls.OfType<TextBox>().First().Text; }).ThenName("new");
@@ -145,11 +146,14 @@ namespace Kotoli.Tests
                 Assert.True(File.Exists(Path.Combine(h.Root, "new", "a.txt")));
                 Assert.False(Directory.Exists(Path.Combine(h.Root, "old")));
                 Assert.Equal("new", node.Text);
+                h.Type("x");                           // the open memo is saved in its renamed folder
+                h.MainItem("Menu", "File", "Save...").PerformClick();
+                Assert.Equal("xa", File.ReadAllText(Path.Combine(h.Root, "new", "xa.txt")));
                 h.Node("new");                         // a name already taken is refused, nothing moves
                 h.ThenName("taken").Then(DialogResult.OK);
                 h.TreeItem("Rename Node").PerformClick();
                 Assert.Contains("already exists", h.Seen.Last());
-                Assert.True(File.Exists(Path.Combine(h.Root, "new", "a.txt")));
+                Assert.True(File.Exists(Path.Combine(h.Root, "new", "xa.txt")));
                 Assert.Equal("new", node.Text);
             });
         }
@@ -176,6 +180,7 @@ namespace Kotoli.Tests
             {
                 string memo = h.Memo("a.txt", "a");
                 h.Memo("d/b.txt", "b");
+                h.Memo("e/c.txt", "c");
                 TreeNode node = h.Node("a.txt");
                 h.TreeItem("Cut").PerformClick();
                 Assert.Equal(Color.Gray, node.ForeColor);
@@ -184,6 +189,13 @@ namespace Kotoli.Tests
                 Assert.False(File.Exists(memo));
                 Assert.Equal("a", File.ReadAllText(Path.Combine(h.Root, "d", "a.txt")));
                 Assert.Equal(Path.Combine(h.Root, "d", "a.txt"), h.Form.SelectedNodePath);
+                h.Node("d");                           // the open memo moves with its folder
+                h.TreeItem("Cut").PerformClick();
+                h.Node("e");
+                h.TreeItem("Paste").PerformClick();
+                h.Type("x");
+                h.MainItem("Menu", "File", "Save...").PerformClick();
+                Assert.Equal("xa", File.ReadAllText(Path.Combine(h.Root, "e", "d", "xa.txt")));
             });
         }
 

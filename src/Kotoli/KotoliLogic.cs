@@ -158,6 +158,10 @@ namespace Kotoli
 				_kotoliForm.AlertError(exception.Message);
 				return;
 			}
+			if (_memoPath != null && _memoPath.StartsWith(folderPath + Path.DirectorySeparatorChar))
+			{	// the open memo moves with its folder
+				_memoPath = newFolderPath + _memoPath.Substring(folderPath.Length);
+			}
 			selectedNode.Text = newFolderName;
 			selectedNode.Tag = newFolderPath;
 
