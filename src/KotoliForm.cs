@@ -869,8 +869,7 @@ namespace Kotoli
                         else
                         {
                             Directory.Move(source, newDirPath);
-                            if (_logic.MemoPath != null && _logic.MemoPath.StartsWith(source + Path.DirectorySeparatorChar))
-                                _logic.MemoPath = newDirPath + _logic.MemoPath.Substring(source.Length);
+                            _logic.MoveMemoWithFolder(source, newDirPath);
                         }
                     }
                     SelectedNodePath = _selectedNode.Parent.Tag.ToString().ToString();

@@ -158,10 +158,7 @@ namespace Kotoli
 				_kotoliForm.AlertError(exception.Message);
 				return;
 			}
-			if (_memoPath != null && _memoPath.StartsWith(folderPath + Path.DirectorySeparatorChar))
-			{	// the open memo moves with its folder
-				_memoPath = newFolderPath + _memoPath.Substring(folderPath.Length);
-			}
+			MoveMemoWithFolder(folderPath, newFolderPath);
 			selectedNode.Text = newFolderName;
 			selectedNode.Tag = newFolderPath;
 
@@ -172,6 +169,15 @@ namespace Kotoli
 			_kotoliForm.BrowserView.SelectedNode.Collapse();
 			_kotoliForm.BrowserView.SelectedNode = selectedNode;
 		} // RenameFolder(string,sting)
+
+		// the open memo moves with its folder
+		public void MoveMemoWithFolder(string folderPath, string newFolderPath)
+		{
+			if (_memoPath != null && _memoPath.StartsWith(folderPath + Path.DirectorySeparatorChar))
+			{
+				_memoPath = newFolderPath + _memoPath.Substring(folderPath.Length);
+			}
+		} // MoveMemoWithFolder()
 		
 
 		public void DeleteNode(string filePath){
