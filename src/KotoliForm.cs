@@ -540,28 +540,28 @@ namespace Kotoli
 
             //key binding
             this.azukiControl.KeyDown += new KeyEventHandler(this.azukiControl_KeyDown);
-            this.azukiControl.SetKeyBind(Keys.Control | Keys.D1, (iu) => { _logic.InsertDate(); });
-            this.azukiControl.SetKeyBind(Keys.Control | Keys.S, (iu) => { SaveDocument(); });
-            this.azukiControl.SetKeyBind(Keys.Control | Keys.F, (iu) => { ShowFindPanel();});
-            this.azukiControl.SetKeyBind(Keys.Control | Keys.M, (iu) =>
+            this.azukiControl.SetKeyBind(Keys.Control | Keys.D1, (ui) => { _logic.InsertDate(); });
+            this.azukiControl.SetKeyBind(Keys.Control | Keys.S, (ui) => { SaveDocument(); });
+            this.azukiControl.SetKeyBind(Keys.Control | Keys.F, (ui) => { ShowFindPanel();});
+            this.azukiControl.SetKeyBind(Keys.Control | Keys.M, (ui) =>
             {
                 this.browserView.Visible = true;
                 this.browserView.Focus();
             });
-            this.azukiControl.SetKeyBind(Keys.Control | Keys.L, (iu) => {
+            this.azukiControl.SetKeyBind(Keys.Control | Keys.L, (ui) => {
                 azukiControl.ShowsLineNumber = !azukiControl.ShowsLineNumber;
                 UpdateViewWidth();
             });
-            this.azukiControl.SetKeyBind(Keys.Control | Keys.T, (iu) => {ToggleViewMode();});
-            this.azukiControl.SetKeyBind(Keys.Control | Keys.H, (iu) => { this.azukiControl.ShowsHRuler = !this.azukiControl.ShowsHRuler;});
+            this.azukiControl.SetKeyBind(Keys.Control | Keys.T, (ui) => {ToggleViewMode();});
+            this.azukiControl.SetKeyBind(Keys.Control | Keys.H, (ui) => { this.azukiControl.ShowsHRuler = !this.azukiControl.ShowsHRuler;});
 
             // Search panel and buttons.
             this.Next.Click += new System.EventHandler(Next_Click);
             this.Prev.Click += new System.EventHandler(Prev_Click);
-            this.FindBox.SetKeyBind(Keys.Return, (iu) => { Next_Click(null, null); });
-            this.FindBox.SetKeyBind(Keys.F3, (iu) => { Next_Click(null, null); });
-            this.FindBox.SetKeyBind(Keys.Return | Keys.Shift, (iu) => { Prev_Click(null, null); });
-            this.FindBox.SetKeyBind(Keys.Escape, (iu) => { 
+            this.FindBox.SetKeyBind(Keys.Return, (ui) => { Next_Click(null, null); });
+            this.FindBox.SetKeyBind(Keys.F3, (ui) => { Next_Click(null, null); });
+            this.FindBox.SetKeyBind(Keys.Return | Keys.Shift, (ui) => { Prev_Click(null, null); });
+            this.FindBox.SetKeyBind(Keys.Escape, (ui) => { 
                 this.azukiControl.Focus();
                 this.SearchPanel.Visible = false;
             });
@@ -783,9 +783,9 @@ namespace Kotoli
             this.azukiControl.ScrollToCaret();
         }
 
-        private void FindPrev(int lastindex)
+        private void FindPrev(int lastIndex)
         {
-            SearchResult found = this.azukiControl.Document.FindPrev(this.FindBox.Text, 0, lastindex, false);
+            SearchResult found = this.azukiControl.Document.FindPrev(this.FindBox.Text, 0, lastIndex, false);
             if (found != null)
             {
                 _lastFound = found;
@@ -1126,7 +1126,7 @@ namespace Kotoli
                     parentNode.Collapse();
                     return;
                 }
-                int directorieCount = 0;
+                int directoryCount = 0;
                 List<TreeNode> children = new List<TreeNode>(16);
 
                 foreach (string path in Directory.GetFileSystemEntries(parentPath))
@@ -1141,7 +1141,7 @@ namespace Kotoli
                         node.SelectedImageIndex = 1;
                         node.Nodes.Add(new TreeNode());
 
-                        for (int i = 0; i < directorieCount; i++)
+                        for (int i = 0; i < directoryCount; i++)
                         {
                             if (0 < children[i].Text.CompareTo(node.Text))
                             {
@@ -1153,10 +1153,10 @@ namespace Kotoli
 
                         if (node != null)
                         {
-                            children.Insert(directorieCount, node);
+                            children.Insert(directoryCount, node);
                         }
 
-                        directorieCount += 1;
+                        directoryCount += 1;
                     }
                     else if (Path.GetExtension(path) == ".txt")
                     {
@@ -1166,7 +1166,7 @@ namespace Kotoli
                         node.ImageIndex = 0;
                         node.SelectedImageIndex = 0;
 
-                        for (int i = directorieCount; i < children.Count; i++)
+                        for (int i = directoryCount; i < children.Count; i++)
                         {
                             if (0 < children[i].Text.CompareTo(node.Text))
                             {

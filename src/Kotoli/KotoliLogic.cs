@@ -39,11 +39,11 @@ namespace Kotoli
 			Assembly myAssembly = Assembly.GetExecutingAssembly();
 			string fullPath = myAssembly.GetModules()[0].FullyQualifiedName;
 			string myDir = Path.GetDirectoryName(fullPath);
-			string ttemplePath = Path.Combine(myDir, _templateFileName);
-			if (File.Exists(ttemplePath))
+			string templatePath = Path.Combine(myDir, _templateFileName);
+			if (File.Exists(templatePath))
 				{
 					// read template content
-					using (StreamReader reader = new StreamReader(ttemplePath, Encoding.UTF8)) {
+					using (StreamReader reader = new StreamReader(templatePath, Encoding.UTF8)) {
 					_templateText = reader.ReadToEnd();
 					}
 				}

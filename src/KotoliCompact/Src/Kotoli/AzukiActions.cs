@@ -4,5 +4,5 @@ using Sgry.Azuki.Highlighter;
 
 namespace Kotoli
 {
-	internal delegate void AzukiAction( IUserInterface iu );
+	internal delegate void AzukiAction( IUserInterface ui );
 }
