@@ -409,7 +409,7 @@ namespace Kotoli
             this.bvMenu.MenuItems.Add(this.bvDeleteNode);
             this.bvMenu.MenuItems.Add(this.bvRename);
             //
-            // treeView
+            // browserView
             //
             this.browserView.ContextMenu = bvMenu;
 
@@ -872,7 +872,7 @@ namespace Kotoli
                             _logic.MoveMemoWithFolder(source, newDirPath);
                         }
                     }
-                    SelectedNodePath = _selectedNode.Parent.Tag.ToString().ToString();
+                    SelectedNodePath = _selectedNode.Parent.Tag.ToString();
                     SelectedNodePath = newDirPath;
                     _isCopy = null;
                     _selectedNode = null;
@@ -1374,9 +1374,8 @@ namespace Kotoli
                 return;
             }
 
-            bool ret = SelectNodeByPath_FindChild(filePath, false);
-            if (!ret)
-                ret = SelectNodeByPath_FindChild(filePath, true);
+            if (!SelectNodeByPath_FindChild(filePath, false))
+                SelectNodeByPath_FindChild(filePath, true);
         }
 
         private bool SelectNodeByPath_FindChild(string filePath, bool rescan)

@@ -30,7 +30,7 @@ namespace Kotoli
 		//
 		public KotoliLogic()
 		{
-			// salvage template
+			// load template
 			LoadTemplate();
 		}
 
@@ -168,7 +168,7 @@ namespace Kotoli
 			{ _kotoliForm.BrowserView.SelectedNode.Nodes.Add(new TreeNode()); }
 			_kotoliForm.BrowserView.SelectedNode.Collapse();
 			_kotoliForm.BrowserView.SelectedNode = selectedNode;
-		} // RenameFolder(string,sting)
+		} // RenameFolder(string,string)
 
 		// the open memo moves with its folder
 		public void MoveMemoWithFolder(string folderPath, string newFolderPath)
@@ -444,7 +444,7 @@ namespace Kotoli
 				}
 				fs.Write(data, 0, data.Length);
 			}
-		} // SaveDocument
+		} // WriteMemoToFile()
 
 		public void InsertDate()
 		{
