@@ -169,6 +169,7 @@ namespace Kotoli
             this.browserView.Size = new System.Drawing.Size(92, 268);
             this.browserView.TabIndex = 0;
             this.browserView.Dock = System.Windows.Forms.DockStyle.Left;
+            this.browserView.BeforeSelect += new System.Windows.Forms.TreeViewCancelEventHandler(this.browserView_BeforeSelect);
             this.browserView.AfterSelect += new System.Windows.Forms.TreeViewEventHandler(this.browserView_AfterSelect);
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(KotoliForm));
             ImageList il = new ImageList();
@@ -1097,6 +1098,12 @@ namespace Kotoli
         private void miToolOption_Click(object sender, EventArgs e)
         {
             _logic.ShowConfigForm();
+        }
+
+        private void browserView_BeforeSelect(Object sender, TreeViewCancelEventArgs e)
+        {
+            // a modified memo stays until browserView_GotFocus has asked to save it
+            e.Cancel = this.azukiControl.Document.IsDirty && e.Action != TreeViewAction.Unknown;
         }
 
         private void browserView_AfterSelect(Object sender, TreeViewEventArgs e)

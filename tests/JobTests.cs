@@ -319,11 +319,16 @@ namespace Kotoli.Tests
         {
             Harness.Run(h =>
             {
+                h.Memo("c.txt", "c");
                 string memo = h.Memo("a.txt", "a");
                 h.Node("a.txt");
                 h.Form.Azuki.Focus();
                 h.Type("b");
                 h.Then(DialogResult.Yes);
+                TreeNode other = h.Form.BrowserView.Nodes[0].Nodes[1];   // a click on the other memo waits for the answer
+                MouseEventArgs click = new MouseEventArgs(MouseButtons.Left, 1, other.Bounds.X + 2, other.Bounds.Y + 2, 0);
+                Harness.Call(h.Form.BrowserView, "OnMouseDown", click);
+                Harness.Call(h.Form.BrowserView, "OnMouseUp", click);
                 h.Form.BrowserView.Focus();
                 h.WaitFor(() => !h.Form.Azuki.Document.IsDirty);
                 Assert.Equal("ba", File.ReadAllText(Path.Combine(h.Root, "ba.txt")));
