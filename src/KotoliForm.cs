@@ -1461,14 +1461,14 @@ namespace Kotoli
 
         public void AlertError(string message, params Object[] p)
         {
-            string msg=string.Format(message ,p);
+            string msg = (p.Length == 0) ? message : string.Format(message, p);
             this.ShowMessageBox(msg, MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
         }
 
         public void AlertWarning(string message, params Object[] p)
         {
             string msg = string.Format(message, p);
-            this.ShowMessageBox(msg, MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
+            this.ShowMessageBox(msg, MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
         }
 
         public DialogResult ShowMessageBox(string message , MessageBoxButtons buttons , MessageBoxIcon icon ,MessageBoxDefaultButton defaultButton)

@@ -598,7 +598,7 @@ namespace Kotoli
 				_kotoliForm._ini.Set<bool>("Kotoli", "WordWrap", _config.WordWrap);
 				_kotoliForm._ini.Set<bool>("Kotoli", "ShowHRuler", _kotoliForm.Azuki.ShowsHRuler);
 				_kotoliForm._ini.Set<bool>("Kotoli", "ShowLineNumber", _kotoliForm.Azuki.ShowsLineNumber);
-				_kotoliForm._ini.Set<FormWindowState>("Kotoli", "WindowState", FormWindowState.Normal);
+				_kotoliForm._ini.Set<FormWindowState>("Kotoli", "WindowState", _kotoliForm.WindowState);
 				_kotoliForm._ini.Set<int>("Kotoli", "WindowLeft", _kotoliForm.Left);
 				_kotoliForm._ini.Set<int>("Kotoli", "WindowTop", _kotoliForm.Top);
 				_kotoliForm._ini.Set<int>("Kotoli", "WindowWidth", _kotoliForm.Width);
